@@ -64,7 +64,7 @@ internal sealed class OpenAiAiClientFactory : IAiClientFactory
     {
         // Queries the provider's model list with the session's API key.
         var http = _httpFactory.CreateClient();
-        using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.openai.com/v1/models");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{_defaults.BaseUrl.TrimEnd('/')}/models");
         // The caller's key is sent as a bearer token on this request only and is never stored on
         // the shared client.
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
@@ -101,6 +101,7 @@ internal sealed class OpenAiAiClientFactory : IAiClientFactory
         TextModel = string.IsNullOrWhiteSpace(_defaults.TextModel) ? DefaultTextModel : _defaults.TextModel,
         VisionModel = string.IsNullOrWhiteSpace(_defaults.VisionModel) ? DefaultVisionModel : _defaults.VisionModel,
         ImageModel = string.IsNullOrWhiteSpace(_defaults.ImageModel) ? DefaultImageModel : _defaults.ImageModel,
+        BaseUrl = _defaults.BaseUrl,
     });
 
     /// <summary>

@@ -1,5 +1,4 @@
 using Evnobex.Ai.Abstractions;
-using Evnobex.Ai.Proxy.Endpoints;
 using Microsoft.JSInterop;
 
 namespace Evnobex.Ai.Proxy;
@@ -72,10 +71,9 @@ internal sealed class ProxyTextAiClient : ProxyAiClientBase, ITextAiClient
     {
         var request = new EvnobexAiTextRequest(
             Prompt: prompt,
-            ModelOverride: options?.ModelOverride,
+            Model: options?.Model,
             MaxTokens: options?.MaxTokens,
-            Temperature: options?.Temperature,
-            BaseUrlOverride: null);
+            Temperature: options?.Temperature);
         var response = await InvokeAsync<EvnobexAiTextResponse>("generateText", request, ct);
         // A successful response with no text is returned as an empty string rather than a failure.
         return response.Ok
@@ -110,10 +108,9 @@ internal sealed class ProxyVisionAiClient : ProxyAiClientBase, IVisionAiClient
         var request = new EvnobexAiVisionRequest(
             Prompt: prompt,
             Images: wireImages,
-            ModelOverride: options?.ModelOverride,
+            Model: options?.Model,
             MaxTokens: options?.MaxTokens,
-            Temperature: options?.Temperature,
-            BaseUrlOverride: null);
+            Temperature: options?.Temperature);
         var response = await InvokeAsync<EvnobexAiTextResponse>("describeImages", request, ct);
         return response.Ok
             ? AiResult<string>.Success(response.Text ?? string.Empty)
@@ -131,9 +128,7 @@ internal sealed class ProxyImageGenAiClient : ProxyAiClientBase, IImageGenAiClie
         // proxied vendor can return multiple — take the first.
         var request = new EvnobexAiImageRequest(
             Prompt: prompt,
-            ModelOverride: options?.ModelOverride,
-            BaseUrlOverride: null,
-            NegativePrompt: null);
+            Model: options?.Model);
         var response = await InvokeAsync<EvnobexAiImageResponse>("generateImage", request, ct);
         // A response marked Ok but carrying no images is still reported as a failure, using
         // whatever ErrorKind it carries, which maps to Other when absent.

@@ -413,7 +413,7 @@ public static class EvnobexAiProxyEndpointExtensions
             f => cap switch
             {
                 AiCapability.Vision => f.SupportsVision,
-                AiCapability.ImageGen => f.SupportsImageGen,
+                AiCapability.ImageGeneration => f.SupportsImageGen,
                 _ => f.SupportsText,
             });
         if (factory is null || apiKey is null)

@@ -1,4 +1,3 @@
-using Evnobex.Ai.Proxy.Endpoints;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -8,4 +8,8 @@ public class TextGenerationConfig
     /// </summary>
     public TextGenerationModelInfo Model { get; set; } = TextGenerationModels.Phi4MiniInstructCpuInt4;
     public string ModelPath { get; set; } = string.Empty;
+    /// <summary>
+    /// Root of the model hub that the files are listed and downloaded from.
+    /// </summary>
+    public string HuggingFaceEndpoint { get; set; } = "https://huggingface.co";
 }

@@ -56,7 +56,7 @@ public class TextGenerationProvisioner
 
         using var httpClient = CreateHttpClient();
 
-        var files = await ListModelFiles(httpClient, model, cancellationToken);
+        var files = await ListModelFiles(httpClient, config.HuggingFaceEndpoint, model, cancellationToken);
 
         // An empty listing is an error, so an empty folder is never reported as provisioned.
         if (files.Count == 0)
@@ -87,7 +87,7 @@ public class TextGenerationProvisioner
             // list.
             await ReportStatus($"Downloading ({downloadedCount + 1}/{files.Count}): {file.FileName} ({FormatSize(file.Size)})...");
 
-            var url = $"https://huggingface.co/{model.HuggingFaceRepo}/resolve/{model.Revision}/{file.FullPath}";
+            var url = $"{config.HuggingFaceEndpoint.TrimEnd('/')}/{model.HuggingFaceRepo}/resolve/{model.Revision}/{file.FullPath}";
 
             // ResponseHeadersRead streams the body straight to disk instead of buffering a large
             // model file in memory.
@@ -107,10 +107,10 @@ public class TextGenerationProvisioner
     /// Lists all files in the model's folder within the HuggingFace repository.
     /// </summary>
     private static async Task<List<ModelFile>> ListModelFiles(
-        HttpClient httpClient, TextGenerationModelInfo model, CancellationToken cancellationToken)
+        HttpClient httpClient, string endpoint, TextGenerationModelInfo model, CancellationToken cancellationToken)
     {
         // Use HuggingFace API to list repo files within the specific subdirectory
-        var apiUrl = $"https://huggingface.co/api/models/{model.HuggingFaceRepo}/tree/{model.Revision}/{model.SubPath}";
+        var apiUrl = $"{endpoint.TrimEnd('/')}/api/models/{model.HuggingFaceRepo}/tree/{model.Revision}/{model.SubPath}";
 
         using var response = await httpClient.GetAsync(apiUrl, cancellationToken);
         response.EnsureSuccessStatusCode();
