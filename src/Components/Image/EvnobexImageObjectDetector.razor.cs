@@ -603,7 +603,8 @@ public class EvnobexImageObjectDetector : ComponentBase, IAsyncDisposable
         {
             Console.WriteLine($"EvnobexImageObjectDetector: Detection failed: {ex.Message}");
             _statusMessage = $"Detection failed: {ex.Message}";
-            _modelStatusMessage = null;
+            // The loading overlay is gone once this ends, so the status line carries the failure.
+            _modelStatusMessage = _statusMessage;
         }
         finally
         {
