@@ -64,6 +64,7 @@ public class ProxyEndpointTests
         Assert.StartsWith("evnobex-ai-auth=", cookie);
         Assert.Contains("httponly", cookie, StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("sk-pasted", cookie);
+        Assert.True((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("anyActive").GetBoolean());
 
         var status = await host.GetAsync("/auth/status");
         Assert.True(status.GetProperty("anyActive").GetBoolean());

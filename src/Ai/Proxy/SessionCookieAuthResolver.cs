@@ -30,6 +30,10 @@ internal sealed class SessionCookieAuthResolver : IEvnobexAiAuthResolver
 
     public Task<IReadOnlyDictionary<string, string>> ReadAsync(HttpContext ctx)
     {
+        // Keys written during this request are not on the request's cookie yet.
+        if (ctx.Items.TryGetValue(CookieName, out var written) && written is IReadOnlyDictionary<string, string> writtenKeys)
+            return Task.FromResult(writtenKeys);
+
         // A missing or empty cookie yields an empty, case-insensitive dictionary rather than null.
         if (!ctx.Request.Cookies.TryGetValue(CookieName, out var sealedValue) || string.IsNullOrEmpty(sealedValue))
         {
@@ -67,6 +71,8 @@ internal sealed class SessionCookieAuthResolver : IEvnobexAiAuthResolver
             keys.Remove(vendor);
         else
             keys[vendor] = cleaned;
+
+        ctx.Items[CookieName] = keys;
 
         // When the last vendor is removed the cookie is deleted instead of writing an empty sealed
         // value.
