@@ -18,22 +18,17 @@ public class DetectionProvisioner
         this.config = config;
     }
 
-    /// <summary>Where the model file is kept under ModelPath.</summary>
-    private string? LocalModelFile => string.IsNullOrWhiteSpace(config.ModelPath)
-        ? null
-        : Path.Combine(config.ModelPath, config.Model.HuggingFaceRepo, config.Model.FilePath);
-
     public async Task<IObjectDetector> ProvisionAsync(CancellationToken cancellationToken = default)
     {
         var model = config.Model;
-        var localFile = LocalModelFile;
+        using var http = CreateHttpClient();
 
-        if (localFile is not null)
+        if (!string.IsNullOrWhiteSpace(config.ModelPath))
         {
+            var localFile = Path.Combine(config.ModelPath, model.HuggingFaceRepo, model.FilePath);
             if (!File.Exists(localFile))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(localFile)!);
-                using var http = CreateHttpClient();
                 using var response = await http.GetAsync(ModelUri(), HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
 
@@ -55,14 +50,7 @@ public class DetectionProvisioner
             };
         }
 
-        byte[] bytes;
-        using (var http = CreateHttpClient())
-        using (var response = await http.GetAsync(ModelUri(), cancellationToken))
-        {
-            response.EnsureSuccessStatusCode();
-            bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken);
-        }
-
+        var bytes = await http.GetByteArrayAsync(ModelUri(), cancellationToken);
         return model.Detector switch
         {
             DetectorKind.RtmDet => new RtmDetDetector(bytes, model),

@@ -18,8 +18,6 @@ internal sealed class LoopbackServer : IAsyncDisposable
 
     public string BaseUrl { get; }
 
-    public IServiceProvider Services => _app.Services;
-
     public static async Task<LoopbackServer> StartAsync(Action<IServiceCollection>? services, Action<WebApplication> map)
     {
         var builder = WebApplication.CreateBuilder();
