@@ -31,7 +31,7 @@ public sealed class RfDetrDetector : IObjectDetector
         _model = model;
         // A single inter-op thread and one intra-op thread per core. Both constructors must keep
         // identical options so file and byte loading behave the same.
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             InterOpNumThreads = 1,
             IntraOpNumThreads = Environment.ProcessorCount,
@@ -45,7 +45,7 @@ public sealed class RfDetrDetector : IObjectDetector
     public RfDetrDetector(byte[] modelBytes, DetectionModel model)
     {
         _model = model;
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             InterOpNumThreads = 1,
             IntraOpNumThreads = Environment.ProcessorCount,

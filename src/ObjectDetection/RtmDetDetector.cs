@@ -30,7 +30,7 @@ public sealed class RtmDetDetector : IObjectDetector
     public RtmDetDetector(string modelPath, DetectionModel model)
     {
         _model = model;
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             InterOpNumThreads = 1,
             IntraOpNumThreads = Environment.ProcessorCount,
@@ -45,7 +45,7 @@ public sealed class RtmDetDetector : IObjectDetector
     public RtmDetDetector(byte[] modelBytes, DetectionModel model)
     {
         _model = model;
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             InterOpNumThreads = 1,
             IntraOpNumThreads = Environment.ProcessorCount,

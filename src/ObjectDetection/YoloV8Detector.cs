@@ -20,7 +20,7 @@ public sealed class YoloV8Detector : IObjectDetector
     public YoloV8Detector(string modelPath, DetectionModel model)
     {
         _model = model;
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             InterOpNumThreads = 1,
             IntraOpNumThreads = Environment.ProcessorCount,
@@ -35,7 +35,7 @@ public sealed class YoloV8Detector : IObjectDetector
     public YoloV8Detector(byte[] modelBytes, DetectionModel model)
     {
         _model = model;
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             InterOpNumThreads = 1,
             IntraOpNumThreads = Environment.ProcessorCount,
@@ -149,7 +149,7 @@ public sealed class YoloV8Detector : IObjectDetector
                 }
             }
 
-            if (bestScore < confidenceThreshold)
+            if (bestClass < 0 || bestScore < confidenceThreshold)
                 continue;
 
             // cx, cy, w, h in model input space

@@ -40,6 +40,14 @@ public class DetectorTests
     }
 
     [Fact]
+    public void YoloV8_skips_predictions_without_a_positive_class_score_at_threshold_zero()
+    {
+        using var detector = new YoloV8Detector(TinyModels.Build(DetectorKind.YoloV8, yoloScoreScale: 0f), TinyModels.Model(DetectorKind.YoloV8));
+
+        Assert.Empty(detector.Detect(TinyModels.Image(64), 64, 64, confidenceThreshold: 0f));
+    }
+
+    [Fact]
     public void Label_tables_follow_coco_numbering()
     {
         Assert.Equal(91, CocoClasses.Labels.Length);

@@ -59,6 +59,12 @@ public class ObjectDetectorComponentTests : BunitContext
         cut.Find(".evnobex-od-btn-detect").Click();
         cut.WaitForAssertion(() => Assert.Equal("dog", cut.Find(".evnobex-od-results-table tbody td:nth-child(2)").TextContent), TimeSpan.FromSeconds(20));
         Assert.Single(requests);
+
+        // The host page sets the model parameter back: the next run uses that model, kept in ModelPath.
+        cut.Render(p => p.Add(c => c.Model, TinyModels.Model(DetectorKind.RfDetr)));
+        cut.Find(".evnobex-od-btn-detect").Click();
+        cut.WaitForAssertion(() => Assert.Equal("person", cut.Find(".evnobex-od-results-table tbody td:nth-child(2)").TextContent), TimeSpan.FromSeconds(20));
+        Assert.Single(requests);
     }
 
     [Fact]

@@ -100,4 +100,35 @@ public class ProvisionerTests : IDisposable
         });
         await Assert.ThrowsAsync<InvalidOperationException>(() => empty.ProvisionAsync());
     }
+
+    [Fact]
+    public async Task Text_generation_model_is_completed_after_a_run_that_failed_before_its_weights()
+    {
+        // The listing names the marker file first; the weights are missing on the hub at first.
+        var listing = JsonSerializer.SerializeToUtf8Bytes(new object[]
+        {
+            new { type = "file", path = "cpu/genai_config.json", size = 2 },
+            new { type = "file", path = "cpu/model.onnx", size = 3 },
+        });
+        var files = new Dictionary<string, byte[]>
+        {
+            ["/api/models/owner/repo/tree/main/cpu"] = listing,
+            ["/owner/repo/resolve/main/cpu/genai_config.json"] = "{}"u8.ToArray(),
+        };
+        await using var hub = await LoopbackServer.ServeFilesAsync(files, new List<string>());
+        var provisioner = new TextGenerationProvisioner(new TextGenerationConfig
+        {
+            Model = new TextGenerationModelInfo("Tiny", "owner/repo", "cpu", "main", 1),
+            ModelPath = _folder,
+            HuggingFaceEndpoint = hub.BaseUrl,
+        });
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => provisioner.ProvisionAsync());
+        Assert.False(provisioner.IsModelDownloaded());
+
+        files["/owner/repo/resolve/main/cpu/model.onnx"] = [1, 2, 3];
+        await provisioner.ProvisionAsync();
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(_folder, "model.onnx")));
+        Assert.True(provisioner.IsModelDownloaded());
+    }
 }

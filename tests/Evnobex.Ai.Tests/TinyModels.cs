@@ -17,11 +17,12 @@ internal static class TinyModels
     public static DetectionModel Model(DetectorKind kind, int side = Side) => DetectionModels.All.Single(m => m.Detector == kind)
         with { InputWidth = side, InputHeight = side, NumQueries = 4 };
 
-    public static byte[] Build(DetectorKind kind) => kind switch
+    /// <summary>yoloScoreScale multiplies YOLOv8's class scores; 0 gives a model that scores nothing.</summary>
+    public static byte[] Build(DetectorKind kind, float yoloScoreScale = 1f) => kind switch
     {
         DetectorKind.RfDetr => RfDetr(),
         DetectorKind.RtmDet => RtmDet(),
-        _ => YoloV8(),
+        _ => YoloV8(yoloScoreScale),
     };
 
     /// <summary>An RGBA image of side×side, black, with one quadrant red and the right-hand half of another.</summary>
@@ -69,7 +70,7 @@ internal static class TinyModels
 
     // YOLOv8: [1,84,5] (cx, cy, w, h in input pixels, then 80 class scores); the fifth prediction repeats
     // the first quadrant 2 px off with 0.9 of its score, for suppression to remove; class 16 scores.
-    private static byte[] YoloV8()
+    private static byte[] YoloV8(float scoreScale)
     {
         var w = new float[80];
         var b = Enumerable.Repeat(-10f, 80).ToArray();
@@ -86,7 +87,7 @@ internal static class TinyModels
                 Node("Transpose", ["rows"], "output0", Ints("perm", 0, 2, 1)),
             ]),
             [Longs("pick", [5], 0, 1, 2, 3, 0), Floats("w", [1, 80], w), Floats("b", [80], b),
-             Floats("scale", [1, 5, 1], 1, 1, 1, 1, 0.9f), Floats("grid", [1, 5, 4], grid)],
+             Floats("scale", [1, 5, 1], scoreScale, scoreScale, scoreScale, scoreScale, 0.9f * scoreScale), Floats("grid", [1, 5, 4], grid)],
             [("output0", 1)]);
     }
 

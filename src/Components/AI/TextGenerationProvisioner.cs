@@ -41,7 +41,7 @@ public class TextGenerationProvisioner
             throw new InvalidOperationException("ModelPath must be set for auto-provisioning.");
 
         // Only the genai_config.json marker is checked here; the other files' sizes are checked
-        // only in the loop below.
+        // only in the loop below, which writes the marker last.
         if (IsModelDownloaded())
         {
             await ReportStatus("Model already downloaded.");
@@ -65,7 +65,7 @@ public class TextGenerationProvisioner
         await ReportStatus($"Downloading {files.Count} files...");
 
         var downloadedCount = 0;
-        foreach (var file in files)
+        foreach (var file in files.OrderBy(f => f.FileName == "genai_config.json"))
         {
             cancellationToken.ThrowIfCancellationRequested();
 

@@ -66,8 +66,9 @@ public class EvnobexImageObjectDetector : ComponentBase, IAsyncDisposable
     // Original image pixels for inference — always full-res, never modified
     private byte[]? _originalPixels;
 
-    // Detector (lazy-loaded)
+    // Detector (lazy-loaded), and the model it was provisioned for
     private IObjectDetector? _detector;
+    private DetectionModel? _detectorModel;
 
     // Current detection results
     private List<DetectionResult>? _detections;
@@ -554,9 +555,10 @@ public class EvnobexImageObjectDetector : ComponentBase, IAsyncDisposable
 
         try
         {
-            // Create detector on first use (or after Dispose)
-            if (_detector == null)
+            // Create detector on first use (or after Dispose, or once the host sets another model)
+            if (_detector == null || _detectorModel != Model)
             {
+                _detector?.Dispose();
                 _modelStatusMessage = $"Downloading {Model.InputWidth}×{Model.InputHeight} model ({Model.ArchiveSize / (1024 * 1024)} MB)...";
                 StateHasChanged();
 
@@ -569,6 +571,7 @@ public class EvnobexImageObjectDetector : ComponentBase, IAsyncDisposable
                     HuggingFaceApiToken = HuggingFaceApiToken,
                     CustomModelUri = CustomModelUri
                 }).ProvisionAsync();
+                _detectorModel = Model;
                 _modelStatusMessage = $"Model loaded ({Model.InputWidth}×{Model.InputHeight})";
                 StateHasChanged();
             }
@@ -603,6 +606,7 @@ public class EvnobexImageObjectDetector : ComponentBase, IAsyncDisposable
         {
             Console.WriteLine($"EvnobexImageObjectDetector: Detection failed: {ex.Message}");
             _statusMessage = $"Detection failed: {ex.Message}";
+            _detections = null;
             // The loading overlay is gone once this ends, so the status line carries the failure.
             _modelStatusMessage = _statusMessage;
         }

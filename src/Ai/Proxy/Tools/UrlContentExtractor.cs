@@ -138,7 +138,19 @@ public static class UrlContentExtractor
                     return LandingPageCloneFetchResult.Fail($"Server returned status {(int)response.StatusCode}.");
 
                 // Cap the body at MaxBodyBytes while reading; accumulate raw bytes then decode once.
-                var body = await ReadCappedBodyAsync(response, ct);
+                // HttpClient.Timeout ends with the headers under ResponseHeadersRead, so the body read
+                // gets the same limit of its own.
+                using var bodyCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                bodyCts.CancelAfter(http.Timeout);
+                string body;
+                try
+                {
+                    body = await ReadCappedBodyAsync(response, bodyCts.Token);
+                }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                {
+                    return LandingPageCloneFetchResult.Fail("Timed out reading the response body.");
+                }
                 // Links and images are resolved against the final URL after redirects, not the one
                 // the caller passed in.
                 return ParseHtml(body, currentUrl);
