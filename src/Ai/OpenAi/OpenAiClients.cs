@@ -88,9 +88,17 @@ internal abstract class OpenAiClientBase
         return AiResult<JsonElement>.Failure(kind, message ?? $"OpenAI returned status {status}.");
     }
 
-    /// <summary>Reads choices[0].message.content of a chat completion.</summary>
-    protected static AiResult<string> ReadChatAnswer(AiResult<JsonElement> result)
+    /// <summary>Posts one user message as a chat completion and reads choices[0].message.content.</summary>
+    protected async Task<AiResult<string>> ChatAsync(string? model, object content, AiCallOptions? options, CancellationToken ct)
     {
+        var payload = new
+        {
+            model,
+            messages = new[] { new { role = "user", content } },
+            max_completion_tokens = options?.MaxTokens,
+            temperature = options?.Temperature,
+        };
+        var result = await PostAsync("chat/completions", payload, options, ct).ConfigureAwait(false);
         if (!result.IsSuccess)
             return AiResult<string>.Failure(result.ErrorKind, result.Message!);
 
@@ -101,8 +109,8 @@ internal abstract class OpenAiClientBase
         if (choice.TryGetProperty("finish_reason", out var finish) && finish.ValueKind == JsonValueKind.String && finish.GetString() == "content_filter")
             return AiResult<string>.Failure(AiErrorKind.ContentFiltered, "The answer was withheld by OpenAI's content filter.");
 
-        var text = choice.TryGetProperty("message", out var message) && message.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.String
-            ? content.GetString()
+        var text = choice.TryGetProperty("message", out var message) && message.TryGetProperty("content", out var answer) && answer.ValueKind == JsonValueKind.String
+            ? answer.GetString()
             : null;
         return AiResult<string>.Success(text ?? string.Empty);
     }
@@ -113,17 +121,8 @@ internal sealed class OpenAiTextClient : OpenAiClientBase, ITextAiClient
     public OpenAiTextClient(IHttpClientFactory httpFactory, IOptions<OpenAiOptions> options, ILogger<OpenAiTextClient> log)
         : base(httpFactory, options, log) { }
 
-    public async Task<AiResult<string>> GenerateAsync(string prompt, AiCallOptions? options = null, CancellationToken ct = default)
-    {
-        var payload = new
-        {
-            model = PickModel(options, Options.TextModel),
-            messages = new[] { new { role = "user", content = prompt } },
-            max_completion_tokens = options?.MaxTokens,
-            temperature = options?.Temperature,
-        };
-        return ReadChatAnswer(await PostAsync("chat/completions", payload, options, ct).ConfigureAwait(false));
-    }
+    public Task<AiResult<string>> GenerateAsync(string prompt, AiCallOptions? options = null, CancellationToken ct = default)
+        => ChatAsync(PickModel(options, Options.TextModel), prompt, options, ct);
 }
 
 internal sealed class OpenAiVisionClient : OpenAiClientBase, IVisionAiClient
@@ -134,7 +133,7 @@ internal sealed class OpenAiVisionClient : OpenAiClientBase, IVisionAiClient
     public Task<AiResult<string>> DescribeAsync(ReadOnlyMemory<byte> image, string mimeType, string prompt, AiCallOptions? options = null, CancellationToken ct = default)
         => DescribeManyAsync(new[] { (image, mimeType) }, prompt, options, ct);
 
-    public async Task<AiResult<string>> DescribeManyAsync(IReadOnlyList<(ReadOnlyMemory<byte> image, string mimeType)> images, string prompt, AiCallOptions? options = null, CancellationToken ct = default)
+    public Task<AiResult<string>> DescribeManyAsync(IReadOnlyList<(ReadOnlyMemory<byte> image, string mimeType)> images, string prompt, AiCallOptions? options = null, CancellationToken ct = default)
     {
         // The prompt comes first, then each image as a data: URL.
         var content = new List<object> { new { type = "text", text = prompt } };
@@ -146,15 +145,7 @@ internal sealed class OpenAiVisionClient : OpenAiClientBase, IVisionAiClient
                 image_url = new { url = $"data:{mimeType};base64,{Convert.ToBase64String(image.Span)}" },
             });
         }
-
-        var payload = new
-        {
-            model = PickModel(options, Options.VisionModel),
-            messages = new[] { new { role = "user", content } },
-            max_completion_tokens = options?.MaxTokens,
-            temperature = options?.Temperature,
-        };
-        return ReadChatAnswer(await PostAsync("chat/completions", payload, options, ct).ConfigureAwait(false));
+        return ChatAsync(PickModel(options, Options.VisionModel), content, options, ct);
     }
 }
 
