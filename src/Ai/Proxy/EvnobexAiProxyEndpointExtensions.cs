@@ -48,7 +48,7 @@ public static class EvnobexAiProxyEndpointExtensions
         group.MapPost("/vision", HandleVisionAsync).WithName("EvnobexAi_Vision").DisableAntiforgery();
         group.MapPost("/image", HandleImageAsync).WithName("EvnobexAi_Image").DisableAntiforgery();
 
-        // M19: landing page clone — URL fetch tool endpoint.
+        // Landing page clone: URL fetch tool endpoint.
         group.MapPost("/tools/fetch-url", HandleFetchUrlAsync).WithName("EvnobexAi_Tools_FetchUrl").DisableAntiforgery();
 
         return endpoints;
@@ -66,7 +66,7 @@ public static class EvnobexAiProxyEndpointExtensions
         var log = loggerFactory.CreateLogger("Evnobex.Ai.Proxy.AuthSessionKey");
         var opts = options.Value;
 
-        // M16: CSRF defense for the state-changing activator route (W1new).
+        // CSRF defense for the state-changing activator route.
         if (!IsSameOriginRequest(ctx))
         {
             log.LogWarning("Rejected cross-origin AI auth attempt from {Origin}", ctx.Request.Headers.Origin.FirstOrDefault() ?? ctx.Request.Headers.Referer.FirstOrDefault() ?? "(none)");
@@ -220,7 +220,7 @@ public static class EvnobexAiProxyEndpointExtensions
     {
         var log = loggerFactory.CreateLogger("Evnobex.Ai.Proxy.Text");
 
-        // M16: CSRF defense for state-changing AI invocation routes (W1new).
+        // CSRF defense for state-changing AI invocation routes.
         if (!IsSameOriginRequest(ctx))
         {
             return Results.Json(
@@ -442,7 +442,7 @@ public static class EvnobexAiProxyEndpointExtensions
         }
     }
 
-    // M19: landing page clone URL fetch tool endpoint.
+    // Landing page clone URL fetch tool endpoint.
     private static async Task<IResult> HandleFetchUrlAsync(
         HttpContext ctx,
         EvnobexAiFetchUrlRequest? body,
@@ -477,7 +477,7 @@ public static class EvnobexAiProxyEndpointExtensions
     }
 
     /// <summary>
-    /// M16 W1 (CSRF): require the Origin header to match the host, falling back to Referer.
+    /// CSRF defense: require the Origin header to match the host, falling back to Referer.
     /// </summary>
     private static bool IsSameOriginRequest(HttpContext ctx)
     {
