@@ -7,7 +7,7 @@ namespace Evnobex.Ai.Proxy;
 internal abstract class ProxyAiClientBase : IAsyncDisposable
 {
     /// <summary>
-    /// The module lives in another package's static assets, so this path must match that package's
+    /// The module lives in this library's static assets, so this path must match the library's
     /// content path.
     /// </summary>
     private const string ModulePath = "./_content/BlazorPowerTools.AI/js/evnobexAi.js";

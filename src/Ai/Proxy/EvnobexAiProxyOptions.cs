@@ -51,7 +51,7 @@ public sealed class EvnobexAiProxyOptions
     public TimeSpan CookieLifetime { get; set; } = TimeSpan.FromHours(12);
 
     /// <summary>
-    /// When <c>true</c>, every <c>/_bptai/*</c> endpoint requires an authenticated
+    /// When <c>true</c>, every <c>/api/evnobex-ai/*</c> endpoint requires an authenticated
     /// caller. Hosts wire the EVNOBEX endpoint group via
     /// <c>RequireAuthorization()</c> when this flag is on.
     /// </summary>

@@ -9,7 +9,7 @@ namespace Evnobex.Ai.Proxy;
 /// <see cref="IServiceCollection"/> extension that wires up the server-side
 /// pieces of EVNOBEX.AI.Proxy: the marker, the <see cref="EvnobexAiProxyOptions"/>,
 /// the data protection, the memory cache, the auth providers, and the
-/// three proxy client overrides. <c>/_bptai/*</c> endpoint registration is
+/// three proxy client overrides. <c>/api/evnobex-ai/*</c> endpoint registration is
 /// done by the host so hosts control URL prefixes and
 /// <c>RequireAuthorization</c> placement directly.
 /// </summary>
