@@ -2,7 +2,7 @@ using System.Net;
 using Evnobex.Ai.Abstractions;
 using Evnobex.Ai.OpenAi;
 using Evnobex.Ai.Proxy.Tools;
-using Evnobex.Components.Ai;
+using Evnobex.Components.AI;
 
 namespace Evnobex.Ai.Tests;
 

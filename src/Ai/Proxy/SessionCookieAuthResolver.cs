@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Evnobex.Components.Ai;
+using Evnobex.Components.AI;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;

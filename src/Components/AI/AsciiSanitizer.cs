@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Evnobex.Components.Ai;
+namespace Evnobex.Components.AI;
 
 public static class AsciiSanitizer
 {
