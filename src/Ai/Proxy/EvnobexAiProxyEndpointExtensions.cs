@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Evnobex.Ai.Abstractions;
 using Evnobex.Ai.Proxy.Tools;
+using Evnobex.Components.Tools.Abstractions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -453,13 +454,13 @@ public static class EvnobexAiProxyEndpointExtensions
         if (!IsSameOriginRequest(ctx))
         {
             return Results.Json(
-                Evnobex.Components.Tools.Abstractions.LandingPageCloneFetchResult.Fail("Cross-origin request rejected."),
+                LandingPageCloneFetchResult.Fail("Cross-origin request rejected."),
                 statusCode: 403);
         }
 
         if (body is null || string.IsNullOrWhiteSpace(body.Url))
         {
-            return Results.Ok(Evnobex.Components.Tools.Abstractions.LandingPageCloneFetchResult.Fail("URL is required."));
+            return Results.Ok(LandingPageCloneFetchResult.Fail("URL is required."));
         }
 
         try
@@ -472,7 +473,7 @@ public static class EvnobexAiProxyEndpointExtensions
         catch (Exception ex)
         {
             log.LogError(ex, "URL fetch failed for {Url}", body.Url);
-            return Results.Ok(Evnobex.Components.Tools.Abstractions.LandingPageCloneFetchResult.Fail("An internal error occurred while fetching the URL."));
+            return Results.Ok(LandingPageCloneFetchResult.Fail("An internal error occurred while fetching the URL."));
         }
     }
 

@@ -30,7 +30,7 @@ public static class EvnobexAiProxyServiceCollectionExtensions
         var opts = new EvnobexAiProxyOptions();
         configure?.Invoke(opts);
 
-        services.AddSingleton<IOptions<EvnobexAiProxyOptions>>(Microsoft.Extensions.Options.Options.Create(opts));
+        services.AddSingleton<IOptions<EvnobexAiProxyOptions>>(Options.Create(opts));
         services.AddDataProtection();
         services.AddMemoryCache();
 

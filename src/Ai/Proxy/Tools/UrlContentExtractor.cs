@@ -135,7 +135,7 @@ public static class UrlContentExtractor
                 }
 
                 if (!response.IsSuccessStatusCode)
-                    return LandingPageCloneFetchResult.Fail($"Server returned status {(int)response.StatusCode}.");
+                    return LandingPageCloneFetchResult.Fail($"Server returned status {statusCode}.");
 
                 // Cap the body at MaxBodyBytes while reading; accumulate raw bytes then decode once.
                 // HttpClient.Timeout ends with the headers under ResponseHeadersRead, so the body read
@@ -170,12 +170,12 @@ public static class UrlContentExtractor
     /// moment of connect. AllowAutoRedirect is off — the outer loop
     /// re-validates Location headers before following.
     /// </summary>
-    private static SocketsHttpHandler BuildPinnedHandler(System.Net.IPAddress boundIp)
+    private static SocketsHttpHandler BuildPinnedHandler(IPAddress boundIp)
     {
         return new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.All,
             ConnectCallback = async (context, ct) =>
             {
                 // boundIp never changes for this handler, so this re-checks the same address the
@@ -184,10 +184,10 @@ public static class UrlContentExtractor
                 {
                     // Defence in depth – the guard already rejected this,
                     // but a stale pin after redirect could in theory slip.
-                    throw new System.InvalidOperationException("Refusing to connect to blocked address.");
+                    throw new InvalidOperationException("Refusing to connect to blocked address.");
                 }
 
-                var socket = new Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp)
+                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp)
                 {
                     NoDelay = true,
                 };
@@ -195,7 +195,7 @@ public static class UrlContentExtractor
                 {
                     // The host name from the request is ignored for the connect; only its port is
                     // kept. TLS and the Host header still use the request's host name.
-                    await socket.ConnectAsync(new System.Net.IPEndPoint(boundIp, context.DnsEndPoint.Port), ct);
+                    await socket.ConnectAsync(new IPEndPoint(boundIp, context.DnsEndPoint.Port), ct);
                     // The stream takes ownership of the socket on success, so the socket is
                     // disposed by hand only when the connect fails.
                     return new NetworkStream(socket, ownsSocket: true);
