@@ -1,4 +1,3 @@
-using System.Numerics;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 
@@ -123,7 +122,7 @@ public sealed class YoloV8Detector : IObjectDetector
         // Output shape: [1, 84, 8400] — 4 bbox + 80 class scores per prediction
         var dims = output.Dimensions;
         int numAttributes = dims[1];
-        int numPredictions = output.Dimensions[2];
+        int numPredictions = dims[2];
 
         int numClasses = numAttributes - 4;
 
@@ -190,9 +189,7 @@ public sealed class YoloV8Detector : IObjectDetector
         candidates.Sort((a, b) => b.Confidence.CompareTo(a.Confidence));
 
         // Apply NMS
-        var nmsResults = ApplyNms(candidates, iouThreshold: 0.45f, maxDetections);
-
-        return nmsResults;
+        return ApplyNms(candidates, iouThreshold: 0.45f, maxDetections);
     }
 
     /// <summary>
