@@ -52,7 +52,7 @@ public class TextGenerationProvisioner
         await ReportStatus($"Provisioning {model.Name} (~{model.ApproximateSizeMb} MB)...");
 
         if (!Directory.Exists(config.ModelPath))
-            Directory.CreateDirectory(config.ModelPath!);
+            Directory.CreateDirectory(config.ModelPath);
 
         using var httpClient = CreateHttpClient();
 
@@ -69,7 +69,7 @@ public class TextGenerationProvisioner
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var localPath = Path.Combine(config.ModelPath!, file.FileName);
+            var localPath = Path.Combine(config.ModelPath, file.FileName);
             // FileName may still contain folder segments, so the parent folder is created first.
             var localDir = Path.GetDirectoryName(localPath);
             if (localDir != null && !Directory.Exists(localDir))
