@@ -116,7 +116,7 @@ public class TextGenerationProvisioner
         response.EnsureSuccessStatusCode();
 
         var json = await response.Content.ReadAsStringAsync(cancellationToken);
-        // A JSON null body becomes an empty array and fails the check above.
+        // A JSON null body becomes an empty array and fails the empty-listing check in ProvisionAsync.
         var items = JsonSerializer.Deserialize<JsonElement[]>(json) ?? Array.Empty<JsonElement>();
 
         var files = new List<ModelFile>();
